@@ -1,5 +1,8 @@
 namespace Dorvivo.Core;
 
+/// Usage de l'appareil : caisse, borne, écran cuisine ou écran d'appel.
+public enum DeviceType { Pos, Kiosk, Kds, Call }
+
 /// Les types d'appareil : identifiant, libellé, aide et chemin de chaque écran.
 public static class DeviceTypes
 {
