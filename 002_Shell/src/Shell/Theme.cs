@@ -44,12 +44,12 @@ internal static class Theme
     }
 
     /// <summary>An action button — filled orange when primary, outlined white otherwise.</summary>
-    public static Button Button(string text, bool primary = false, float size = 14)
+    public static Button Button(string text, bool primary = false, float fontSize = 14)
     {
         var button = new Button
         {
             Text = text,
-            Font = Font(size, primary ? FontStyle.Bold : FontStyle.Regular),
+            Font = Font(fontSize, primary ? FontStyle.Bold : FontStyle.Regular),
             FlatStyle = FlatStyle.Flat,
             BackColor = primary ? Orange : Color.White,
             ForeColor = primary ? Color.White : Ink,

@@ -113,6 +113,12 @@ internal static class Program
         }
 
         using var form = new MainForm(underWatchdog);
+        // Un second lancement réveille cette fenêtre (voir SignalShow).
+        using var show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
+        ThreadPool.RegisterWaitForSingleObject(show, (_, _) =>
+        {
+            if (form.IsHandleCreated) form.BeginInvoke(() => { form.WindowState = FormWindowState.Normal; form.Activate(); });
+        }, null, Timeout.Infinite, executeOnlyOnce: false);
         Application.Run(form);
         return form.ExitCode;
     }

@@ -643,7 +643,7 @@ internal sealed class MainForm : Form
 
     private bool InCorner(Point p)
     {
-        var size = (int)(CornerDip * DeviceDpi / 96f);
+        var size = (int)(CornerDip * this.DeviceDpi / 96f);
         return p.X <= size && p.Y <= size;
     }
 
