@@ -61,12 +61,10 @@ internal sealed class SetupPanel : Panel
 
         body.Controls.Add(Heading("Code PIN administrateur"));
         body.Controls.Add(Hint("4 à 8 chiffres, puis la confirmation"));
-        body.Controls.Add(Pin);
-        body.Controls.Add(PinConfirm);
+        body.Controls.Add(Row(Pin, PinConfirm));
 
         body.Controls.Add(Heading("Options"));
-        body.Controls.Add(LockedBox);
-        body.Controls.Add(AutoStartBox);
+        body.Controls.Add(Row(LockedBox, AutoStartBox));
 
         body.Controls.Add(Heading("Écran"));
         Screens.Format += (_, e) => e.Value = e.ListItem is Screen s
@@ -80,9 +78,7 @@ internal sealed class SetupPanel : Panel
         SaveButton.Click += (_, _) => Save();
         CancelButton.Click += (_, _) => Cancelled?.Invoke();
         network.Click += (_, _) => NetworkRequested?.Invoke();
-        var buttons = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 16, 0, 0) };
-        buttons.Controls.AddRange(new Control[] { SaveButton, CancelButton, network });
-        body.Controls.Add(buttons);
+        body.Controls.Add(Row(SaveButton, CancelButton, network));
 
         Controls.Add(body);
     }
@@ -121,6 +117,13 @@ internal sealed class SetupPanel : Panel
             LockedBox.Checked, (Screens.SelectedItem as Screen)?.DeviceName, AutoStartBox.Checked));
     }
 
+    private static FlowLayoutPanel Row(params Control[] controls)
+    {
+        var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
+        row.Controls.AddRange(controls);
+        return row;
+    }
+
     private static Label Heading(string text)
     {
         var label = Theme.Label(text, 15, FontStyle.Bold, Theme.Navy);
@@ -132,11 +135,11 @@ internal sealed class SetupPanel : Panel
 
     private static TextBox Field(bool pin = false) => new()
     {
-        Width = 480,
+        Width = pin ? 232 : 480,
         Font = Theme.Font(14),
         UseSystemPasswordChar = pin,
         MaxLength = pin ? 8 : 300,
-        Margin = new Padding(0, 4, 0, 4)
+        Margin = new Padding(0, 4, 16, 4)
     };
 
     private static CheckBox Check(string text) => new()
@@ -145,6 +148,6 @@ internal sealed class SetupPanel : Panel
         AutoSize = true,
         Font = Theme.Font(13),
         ForeColor = Theme.Ink,
-        Margin = new Padding(0, 4, 0, 4)
+        Margin = new Padding(0, 4, 24, 4)
     };
 }
