@@ -226,7 +226,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            CoreWebView2 ??= new CoreWebView2(this, environment ?? CoreWebView2Environment.CreateAsync().Result);
+            CoreWebView2 ??= new CoreWebView2(this, environment ?? new CoreWebView2Environment());
             return Task.CompletedTask;
         }
 
