@@ -193,17 +193,22 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task Preflight_from_an_allowed_origin_gets_the_cors_headers()
+    public async Task The_screen_the_program_opens_is_an_allowed_origin_with_the_cors_headers()
     {
         using var bridge = new Bridge(Bridge.NetworkPrinter(1), new RecordingIo());
+        var origin = new Uri(DorvivoUrls.Build(DeviceType.Pos, "chez-paul")!).GetLeftPart(UriPartial.Authority);
 
         var (status, _, res) = await bridge.Send("OPTIONS", "/print", null,
-            ("Origin", "https://nice.dorvivo.example"), ("Access-Control-Request-Private-Network", "true"));
+            ("Origin", origin), ("Access-Control-Request-Private-Network", "true"));
 
         Assert.Equal(204, status);
-        Assert.Equal("https://nice.dorvivo.example", res.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal("https://chez-paul.dorvivo.fr", res.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Contains("X-Dorvivo-Bridge-Token", res.Headers.GetValues("Access-Control-Allow-Headers").Single());
         Assert.Equal("true", res.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
+
+        (status, _, res) = await bridge.Send("POST", "/print", """{"text": "x"}""", ("Origin", origin));
+        Assert.Equal(200, status);
+        Assert.Equal(origin, res.Headers.GetValues("Access-Control-Allow-Origin").Single());
     }
 
     [Fact]
@@ -215,8 +220,11 @@ public class BridgeTests
 
         var (status, body, _) = await bridge.Send("GET", "/status", null, ("Host", "evil.example:" + bridge.Port));
         Assert.Equal((403, "HOST_REFUSED"), (status, (string?)body!["error"]));
-        (status, body, _) = await bridge.Send("GET", "/status", null, ("Origin", "https://evil.example"));
-        Assert.Equal((403, "ORIGIN_REFUSED"), (status, (string?)body!["error"]));
+        foreach (var origin in new[] { "https://evil.example", "http://chez-paul.dorvivo.fr", "https://dorvivo.fr.evil.example" })
+        {
+            (status, body, _) = await bridge.Send("GET", "/status", null, ("Origin", origin));
+            Assert.Equal((403, "ORIGIN_REFUSED"), (status, (string?)body!["error"]));
+        }
         (status, _, var res) = await bridge.Send("GET", "/status", null, ("Origin", "https://caisse.example"), ("Host", "localhost:" + bridge.Port));
         Assert.Equal(200, status);
         Assert.Equal("https://caisse.example", res.Headers.GetValues("Access-Control-Allow-Origin").Single());

@@ -20,7 +20,7 @@ namespace Dorvivo.Core.Bridge
 {
     public static partial class CorsPolicy
     {
-        private static partial Regex DorvivoOrigin() => new(@"^https://([a-z0-9-]+\.)*dorvivo\.example$");
+        private static partial Regex DorvivoOrigin() => new(@"^https://([a-z0-9-]+\.)*dorvivo\.fr$");
         private static partial Regex LocalOrigin() => new(@"^http://(localhost|127\.0\.0\.1)(:\d{1,5})?$");
     }
 

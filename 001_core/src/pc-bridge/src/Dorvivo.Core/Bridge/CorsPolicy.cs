@@ -11,7 +11,7 @@ public static partial class CorsPolicy
         "https://shop-app.example",
     };
 
-    [GeneratedRegex(@"^https://([a-z0-9-]+\.)*dorvivo\.example$")]
+    [GeneratedRegex(@"^https://([a-z0-9-]+\.)*dorvivo\.fr$")]
     private static partial Regex DorvivoOrigin();
 
     [GeneratedRegex(@"^http://(localhost|127\.0\.0\.1)(:\d{1,5})?$")]
