@@ -117,7 +117,7 @@ public class SettingsTests
         Assert.True(PinHasher.Verify("2468", fresh.PinHash));
 
         var hash = fresh.PinHash;
-        Assert.False(fresh.ApplyPreset(Preset.Parse("""{"usage": "kds", "address": "autre", "pin": "1111"}""")));
+        Assert.True(fresh.ApplyPreset(Preset.Parse("""{"usage": "kds", "address": "autre", "pin": "1111"}""")));
         Assert.Equal(("pos", hash), (fresh.Usage, fresh.PinHash));
 
         var noPin = new AppSettings();

@@ -242,7 +242,7 @@ public sealed partial class Hardware
                 if (rp != null) printer = new DeviceInfo("usb", Path: rp.Name);
                 else
                 {
-                    var displayPort = Config.DisplayType == "none" ? null : Config.DisplayPath.ToUpperInvariant();
+                    var displayPort = Config.DisplayType == "none" ? null : Config.DisplayPath.Trim().ToUpperInvariant();
                     foreach (var port in serialPorts)
                     {
                         if (port == displayPort) continue; // l'afficheur n'est jamais l'imprimante

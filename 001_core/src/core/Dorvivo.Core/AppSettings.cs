@@ -113,7 +113,7 @@ public sealed class AppSettings
     {
         if (preset == null || IsConfigured)
         {
-            return false;
+            return IsConfigured;
         }
 
         var type = DeviceTypes.Parse(preset.Usage);

@@ -303,6 +303,7 @@ internal sealed class MainForm : Form
         catch (WebView2RuntimeNotFoundException ex)
         {
             Logger.Write("WebView2 absent : " + ex.Message);
+            if (_web != web) return;                     // a newer start owns the screen now
             DestroyWebView();
             _runtimePanel.Visible = true;
             _runtimePanel.BringToFront();
@@ -311,6 +312,7 @@ internal sealed class MainForm : Form
         catch (Exception ex)
         {
             Logger.Write("Initialisation de WebView2 impossible : " + ex);
+            if (_web != web) return;                     // a newer start owns the screen now
             DestroyWebView();
             _retryUrl = url;
             ShowError("Le composant d'affichage (Microsoft Edge WebView2) n'a pas démarré.");
