@@ -231,7 +231,7 @@ internal sealed class MainForm : Form
     {
         _settings.Usage = DeviceTypes.Id(r.Type);
         _settings.Address = r.Address;
-        if (r.NewPin != null) _settings.PinHash = PinHasher.Hash(r.NewPin, null, 20000);
+        if (r.NewPin != null) _settings.PinHash = PinHasher.Hash(r.NewPin, null, PinHasher.Iterations);
         _settings.Locked = r.Locked;
         _settings.Screen = r.Screen;
         Save();
@@ -352,7 +352,7 @@ internal sealed class MainForm : Form
         core.ProcessFailed += OnProcessFailed;
         core.WebMessageReceived += OnWebMessage;
 
-        _web!.CoreWebView2.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Light;
+        core.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Light;
 
         // Top-left corner taps are forwarded to the app even if the page's own listeners stop events,
         // and they fire for the PIN even when the page has focus.
@@ -849,7 +849,7 @@ internal sealed class MainForm : Form
 
         if (cfg.LoadError != null) Logger.Write("bridge.json illisible (" + cfg.LoadError + ") : valeurs par défaut");
 
-        var hw = new Hardware(cfg, new Win.WindowsDeviceIo());
+        var hw = new Hardware(cfg, new WindowsDeviceIo());
         hw.Log += m => Logger.Write("Pont : " + m);
         var service = new BridgeService(cfg, hw, cfg.Port);
         service.Log += m => Logger.Write("Pont : " + m);
@@ -861,7 +861,7 @@ internal sealed class MainForm : Form
             server.Log += m => Logger.Write(m);
             server.Start();
             _bridgeServer = server;
-            Logger.Write($"Dorvivo Bridge 1.0.0 à l'écoute sur http://127.0.0.1:{cfg.Port}");
+            Logger.Write($"Dorvivo Bridge {BridgeService.Version} à l'écoute sur http://127.0.0.1:{cfg.Port}");
         }
         catch (SocketException ex)
         {

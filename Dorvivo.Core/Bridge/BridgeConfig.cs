@@ -12,7 +12,7 @@ public sealed class BridgeConfig
 
     public static JsonObject Defaults()
     {
-        var o = new JsonObject
+        return new JsonObject
         {
             ["enabled"] = "auto",
             ["port"] = DefaultPort,
@@ -31,7 +31,6 @@ public sealed class BridgeConfig
                 ["welcome"] = new JsonArray("DORVIVO", "Caisse prete"),
             },
         };
-        return o;
     }
 
     public JsonObject Root { get; }
@@ -169,7 +168,7 @@ public sealed class BridgeConfig
         if (n is JsonValue jv)
         {
             if (jv.TryGetValue<int>(out var i)) v = i;
-            else if (jv.TryGetValue<double>(out var d) && !double.IsNaN(d) && Math.Abs(d) < 2147483647) v = (int)d;
+            else if (jv.TryGetValue<double>(out var d) && !double.IsNaN(d) && Math.Abs(d) < int.MaxValue) v = (int)d;
             else if (jv.TryGetValue<string>(out var s) && int.TryParse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p)) v = p;
         }
         return v != 0 ? v : fallback;

@@ -136,7 +136,7 @@ public sealed class BridgeServer : IDisposable
         if (headers.TryGetValue("Content-Length", out var cl) &&
             (!int.TryParse(cl, out length) || length < 0))
             return new Parsed(null, true, "Content-Length invalide");
-        if (length > 1024 * 1024)
+        if (length > BridgeService.MaxBody)
             return new Parsed(null, true, "requête trop volumineuse");
 
         while (buffer.Count < length)
@@ -177,7 +177,7 @@ public sealed class BridgeServer : IDisposable
     {
         var sb = new System.Text.StringBuilder();
         sb.Append("HTTP/1.1 ").Append(res.Status).Append(' ').Append(Reason(res.Status)).Append("\r\n");
-        sb.Append("Server: DorvivoBridge/").Append("1.0.0").Append(" (Windows)\r\n");
+        sb.Append("Server: DorvivoBridge/").Append(BridgeService.Version).Append(" (Windows)\r\n");
         sb.Append("Date: ").Append(DateTime.UtcNow.ToString("r")).Append("\r\n");
         foreach (var (k, v) in res.Headers) sb.Append(k).Append(": ").Append(v).Append("\r\n");
         if (close && res.Header("Connection") is null) sb.Append("Connection: close\r\n");

@@ -258,8 +258,8 @@ public sealed class BridgeService
             ["displayLabel"] = DeviceInfo.Describe(hw.Display),
             ["columns"] = cfg.Columns,
             ["detectedAt"] = hw.DetectedAt,
-            ["lastDisplay"] = last == null ? null : new JsonArray(last.Value.Item1, last.Value.Item2),
-            ["errors"] = new JsonArray(errs.Skip(Math.Max(0, errs.Count - 10)).Select(e => (JsonNode)e.DeepClone()).ToArray())
+            ["lastDisplay"] = last == null ? null : new JsonArray(last.Value.L1, last.Value.L2),
+            ["errors"] = new JsonArray(errs.Skip(Math.Max(0, errs.Count - 10)).Select(e => e.DeepClone()).ToArray())
         };
     }
 

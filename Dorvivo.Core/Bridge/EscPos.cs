@@ -67,7 +67,7 @@ public static class EscPos
                                 string drawerPin = "2", bool cut = true)
     {
         int cols = columns > 0 ? columns : 48;
-        byte cp = TextCodec.CodePages.TryGetValue(codepage, out var c) ? c.Item1 : (byte)19;
+        byte cp = TextCodec.CodePages.TryGetValue(codepage, out var c) ? c.Id : (byte)19;
         var o = new List<byte> { ESC, (byte)'@' };
         void Enc(string s) => o.AddRange(TextCodec.EncodeForPrinter(s, codepage));
         if (codepage != "ascii") o.AddRange(new byte[] { ESC, (byte)'t', cp });

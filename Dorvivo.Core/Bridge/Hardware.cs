@@ -176,7 +176,7 @@ public sealed partial class Hardware
         {
             try
             {
-                var t = Task.Run(() => Io.Query(port, baud, [0x10, 0x04, 0x01], TimeSpan.FromMilliseconds(350)));
+                var t = Task.Run(() => Io.Query(port, baud, [EscPos.DLE, EscPos.EOT, 0x01], TimeSpan.FromMilliseconds(350)));
                 if (!t.Wait(ProbeTimeout)) return null;
                 if (IsEscPosStatus(t.Result)) return baud;
             }
