@@ -47,6 +47,7 @@ internal sealed class MainForm : Form
     private bool _allowClose;
     private bool _modal;                             // a dialog of ours is shown: do not steal its focus
     private bool _maintenance;                       // Windows settings are open on top of the app
+    private bool _errorDue;                          // the error screen waits behind the setup screen
     private BridgeServer? _bridgeServer;             // the local bridge's HTTP server
     private BridgeService? _bridge;
 
@@ -72,7 +73,7 @@ internal sealed class MainForm : Form
 
         _setup.Visible = false;
         _setup.Saved += OnSetupSaved;
-        _setup.Cancelled += () => { _setup.Visible = false; if (_web != null) _web.Visible = true; };
+        _setup.Cancelled += () => { _setup.Visible = false; if (_web != null) _web.Visible = true; if (_errorDue) ShowError(_errorDetail.Text); };
         _setup.NetworkRequested += OpenNetworkSettings;
 
         (_errorPanel, _errorDetail, _errorCountdown) = BuildErrorPanel();
@@ -218,7 +219,9 @@ internal sealed class MainForm : Form
 
     private void ShowSetup(bool firstRun)
     {
+        var errorShown = _errorPanel.Visible;
         HideError();
+        _errorDue = errorShown;
         bool autoStart;
         try { autoStart = firstRun || _autoStart.IsEnabled; } catch { autoStart = true; }
         _setup.Prepare(_settings, firstRun, autoStart);
@@ -261,6 +264,7 @@ internal sealed class MainForm : Form
             _web.Visible = true;
             _web.BringToFront();
             if (urlChanged) Navigate(url);               // the same engine, same profile: keep it
+            else if (_errorDue) ShowError(_errorDetail.Text);
         }
     }
 
@@ -582,8 +586,8 @@ internal sealed class MainForm : Form
 
     private void ShowError(string? detail)
     {
-        if (_setup.Visible) return;                      // the back-office is editing: do not cover it
         _errorDetail.Text = detail ?? "L'appareil n'arrive pas à joindre Dorvivo. Vérifiez le Wi-Fi ou le câble réseau.";
+        if (_setup.Visible) { _errorDue = true; return; }   // the back-office is editing: do not cover it
         _errorPanel.Visible = true;
         _errorPanel.BringToFront();
         _retryLeft = RetrySeconds;
@@ -595,6 +599,7 @@ internal sealed class MainForm : Form
     {
         _retryTimer.Stop();
         _errorPanel.Visible = false;
+        _errorDue = false;
     }
 
     private void RetryTick()
